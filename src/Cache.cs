@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 using Windows.Storage;
-using Windows.ApplicationModel.Background;
 using System.IO;
 using System.Runtime.Serialization.Json;
 

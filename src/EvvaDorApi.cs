@@ -4,13 +4,8 @@ using System;
 using System.Collections.Generic;
 using Windows.ApplicationModel;
 using Windows.Foundation;
-using Windows.Foundation.Collections;
-using Windows.UI.Popups;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Controls.Primitives;
-using Windows.UI.Xaml.Data;
-using Windows.UI.Xaml.Input;
 
 
 
@@ -289,6 +284,7 @@ namespace DalneTro
         {
             if (EnableLogging && data != null)
             {
+                System.Diagnostics.Debug.WriteLine(e == null ? data : data + " " + e);
             }
          }
 

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using DalneTro.Managers;
 using DalneTro.Model;
-using Windows.System.UserProfile;
 using System.Net.NetworkInformation;
-using Windows.Foundation.Metadata;
 
 namespace DalneTro
 {

@@ -2,7 +2,6 @@ using DalneTro.Managers;
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Windows.Foundation.Collections;
 using Windows.Networking.PushNotifications;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;

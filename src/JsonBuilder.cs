@@ -1,6 +1,5 @@
 namespace DalneTro
 {
-    using Helpers;
     using Managers;
     using Model;
     using System;

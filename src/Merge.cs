@@ -2,7 +2,6 @@ namespace DalneTro
 {
     using System.Collections.Generic;
     using System.Linq;
-    using Windows.Data.Json;
 
     // Merge the two objects
     internal static class Merge

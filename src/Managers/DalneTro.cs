@@ -5,7 +5,6 @@ namespace DalneTro.Managers
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using Windows.System.Threading;
 using Windows.Storage;
 
     internal class QueueManager
@@ -114,6 +113,8 @@ using Windows.Storage;
                         {
                             d.Add(DSYNC, true);
                         }
+                        UserProfileManager.addEvent(d);
+                        UserProfileManager.addProfile(d);
                         bool waitLock = false;
                         try
                         {
@@ -136,6 +137,8 @@ using Windows.Storage;
                                             {
                                                 FailedQueueSize = FailedQueueSize + EvvaDorSessionInformation.HttpQueue.Count;
                                                 EvvaDorSessionInformation.HttpQueue.Clear();
+                                                // The batch written just before holds records that this one carries too.
+                                                ApplicationData.Current.LocalSettings.Values.Remove("VelvonixRequest");
                                                 AddToFailedQueue(value);
                                             }
                                         }
@@ -224,7 +227,6 @@ namespace DalneTro.Managers
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
-    using Windows.System.Threading;
 
     internal class SessionManager
     {

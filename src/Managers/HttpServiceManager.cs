@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Text;
 using Windows.Web.Http;
-using DalneTro.Utilities;
 using Windows.Storage.Streams;
 
 namespace DalneTro.Managers
@@ -15,7 +14,7 @@ namespace DalneTro.Managers
     /// </summary>
     internal class HttpServiceManager
     {
-        private const string evvaDorUrl = "https://api.example/a1?os=Windows&z=";
+        private static readonly string evvaDorUrl = Environment.GetEnvironmentVariable("EVVADOR_URL") ?? "https://api.example/a1?os=Windows&z=";
         internal static int tp = 1;
 
         private Http _http;
@@ -66,7 +65,7 @@ namespace DalneTro.Managers
                         payLoad = (string)input;
                     }
 
-                    var toBeSent = new HttpStringContent(payLoad, UnicodeEncoding.Utf8, "text/json");
+                    var toBeSent = new HttpStringContent(payLoad, Windows.Storage.Streams.UnicodeEncoding.Utf8, "text/json");
                     response = await _http
                         .SetContent(toBeSent)
                         .PostAsync($"{evvaDorUrl}{accountId}");

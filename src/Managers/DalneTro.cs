@@ -174,7 +174,8 @@ using Windows.Storage;
                 if (FailedQueueSize > 0)
                 {
                     urls = await Cache.GetFromFailedQueue();
-                    FailedQueueSize = FailedQueueSize - (MAX_POST_EVENT_SIZE * urls.Count);
+                    // Lines that a failed post put back were never counted, so the count stops at zero.
+                    FailedQueueSize = Math.Max(0, FailedQueueSize - (MAX_POST_EVENT_SIZE * urls.Count));
                     var localSettings = ApplicationData.Current.LocalSettings;
                     localSettings.Values["VelvonixFailedRequestsSize"] = FailedQueueSize;
                 }

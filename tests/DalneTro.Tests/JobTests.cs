@@ -74,8 +74,10 @@ namespace DalneTro.Tests
             Assert.Contains(library.Batches, batch => batch.Any(r => Library.Is((JsonObject)r, first)) && batch.Any(r => Library.Is((JsonObject)r, second)));
         }
 
-        [Fact]
-        public void TenRecordsBeforeAFlushGoThroughTheFailedQueueAndArriveOnceEach()
+        /// <summary>
+        /// Queues ten events at once, more than a batch holds, and waits until all have arrived.
+        /// </summary>
+        private List<string> Burst()
         {
             List<string> names = Enumerable.Range(0, 10).Select(i => "Burst " + i + " " + Id()).ToList();
             foreach (string name in names)
@@ -86,6 +88,13 @@ namespace DalneTro.Tests
             {
                 library.WaitFor(r => Library.Is(r, name));
             }
+            return names;
+        }
+
+        [Fact]
+        public void TenRecordsBeforeAFlushGoThroughTheFailedQueueAndArriveOnceEach()
+        {
+            List<string> names = Burst();
             Thread.Sleep(2000);
 
             List<JsonObject> records = library.Records;
@@ -97,7 +106,7 @@ namespace DalneTro.Tests
         }
 
         [Fact]
-        public void ABatchTheBackendCannotGetIsKeptInTheFailedQueueFile()
+        public void ABatchTheBackendCannotGetIsKeptInTheFailedQueueFileAndLaterBatchesStillGoOut()
         {
             string name = "Kept " + Id();
             library.Backend.Stop();
@@ -110,6 +119,10 @@ namespace DalneTro.Tests
             {
                 library.Backend.Start();
             }
+
+            Burst();
+            library.WaitFor(r => Library.Is(r, name));
+            Burst();
         }
 
         internal static string Read(string path)
@@ -203,6 +216,8 @@ namespace DalneTro.Tests
             string name = "Viewed " + Id();
             library.Api.Event.Push(name, new Dictionary<string, object> { { "$Product.", "'Lamp'" }, { "Price", "19" } });
 
+            Assert.Equal(1, library.Api.Event.GetOccurences(name));
+
             JsonObject properties = library.WaitFor(r => Library.Is(r, name))["evtData"].AsObject();
             Assert.Equal("Lamp", (string)properties["Product"]);
             Assert.Equal(19, (long)properties["Price"]);
@@ -228,6 +243,7 @@ namespace DalneTro.Tests
             string customer = Id(), nickname = Id();
             library.Api.Profile.Push(new Dictionary<string, object> { { "Name", "Ada" }, { "Email", "not an email" }, { "Customer", customer } });
             library.Api.Profile.Push("Nickname", nickname);
+            Assert.Equal(nickname, library.Api.Profile.GetProperty("Nickname"));
 
             JsonObject profile = library.WaitFor(r => (string)r["profile"]?["Customer"] == customer)["profile"].AsObject();
             Assert.Equal("Ada", (string)profile["Name"]);

@@ -48,6 +48,7 @@ namespace DalneTro.Tests
             {
                 Directory.Delete(ApplicationData.Current.LocalFolder.Path, true);
             }
+            Directory.CreateDirectory(ApplicationData.Current.LocalFolder.Path);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -37,11 +37,6 @@ namespace DalneTro.Tests
             this.library = library;
         }
 
-        internal static string Id()
-        {
-            return "x" + Guid.NewGuid().ToString("N").Substring(0, 12);
-        }
-
         internal static DateTime Local(long epoch)
         {
             return new DateTime(1970, 1, 1).ToLocalTime().AddSeconds(epoch);
@@ -65,7 +60,7 @@ namespace DalneTro.Tests
         [Fact]
         public void RecordsQueuedTogetherArriveInOneBatch()
         {
-            string first = "Together " + Id(), second = "Together " + Id();
+            string first = "Together " + Library.Id(), second = "Together " + Library.Id();
             library.Settle();
             library.Api.Event.Push(first);
             library.Api.Event.Push(second);
@@ -79,7 +74,7 @@ namespace DalneTro.Tests
         /// </summary>
         private List<string> Burst()
         {
-            List<string> names = Enumerable.Range(0, 10).Select(i => "Burst " + i + " " + Id()).ToList();
+            List<string> names = Enumerable.Range(0, 10).Select(i => "Burst " + i + " " + Library.Id()).ToList();
             foreach (string name in names)
             {
                 library.Api.Event.Push(name);
@@ -108,7 +103,7 @@ namespace DalneTro.Tests
         [Fact]
         public void ABatchTheBackendCannotGetIsKeptInTheFailedQueueFileAndLaterBatchesStillGoOut()
         {
-            string name = "Kept " + Id();
+            string name = "Kept " + Library.Id();
             library.Backend.Stop();
             try
             {
@@ -141,7 +136,7 @@ namespace DalneTro.Tests
         public async Task TheBackendsSyncReplyShowsInTheEventSessionAndProfileGetters()
         {
             string device = (string)library.WaitFor(r => Library.Is(r, "App Launched"))["g"];
-            string synced = "Synced " + Id(), key = "Synced" + Id();
+            string synced = "Synced " + Library.Id(), key = "Synced" + Library.Id();
             long now = Helper.GetEpoch();
             var history = new JsonArray();
             for (int i = 0; i < 40; i++)
@@ -160,7 +155,7 @@ namespace DalneTro.Tests
             }
 
             QueueManager.toSync = true;
-            library.Api.Event.Push("Sync " + Id());
+            library.Api.Event.Push("Sync " + Library.Id());
             Assert.True(Library.Until(() => !QueueManager.toSync));
 
             EvvaDorApi api = library.Api;
@@ -179,7 +174,7 @@ namespace DalneTro.Tests
             int session = SessionManager.sessionId;
             var frame = new Frame();
             Window.Current.Content = frame;
-            EvvaDorApi.Init(Library.Account, Library.Token, "/Views/ProductPage.xaml?velvonix_id=" + Id());
+            EvvaDorApi.Init(Library.Account, Library.Token, "/Views/ProductPage.xaml?velvonix_id=" + Library.Id());
 
             library.Api.Navigated();
             Assert.Null(frame.SourcePageType);
@@ -213,7 +208,7 @@ namespace DalneTro.Tests
         [Fact]
         public void EventPushUploadsACustomEventWithItsCleanedProperties()
         {
-            string name = "Viewed " + Id();
+            string name = "Viewed " + Library.Id();
             library.Api.Event.Push(name, new Dictionary<string, object> { { "$Product.", "'Lamp'" }, { "Price", "19" } });
 
             Assert.Equal(1, library.Api.Event.GetOccurences(name));
@@ -226,7 +221,7 @@ namespace DalneTro.Tests
         [Fact]
         public void PushChargedEventUploadsAChargedEventWithAmountAndItems()
         {
-            string order = Id();
+            string order = Library.Id();
             library.Api.Event.PushChargedEvent(
                 new Dictionary<string, object> { { "Amount", 39.5 }, { "Order", order } },
                 new List<Dictionary<string, object>> { new Dictionary<string, object> { { "Product", "Lamp" }, { "Quantity", "2" } } });
@@ -240,7 +235,7 @@ namespace DalneTro.Tests
         [Fact]
         public void ProfilePushUploadsTheValidFieldsAndTheTimeZone()
         {
-            string customer = Id(), nickname = Id();
+            string customer = Library.Id(), nickname = Library.Id();
             library.Api.Profile.Push(new Dictionary<string, object> { { "Name", "Ada" }, { "Email", "not an email" }, { "Customer", customer } });
             library.Api.Profile.Push("Nickname", nickname);
             Assert.Equal(nickname, library.Api.Profile.GetProperty("Nickname"));
@@ -255,7 +250,7 @@ namespace DalneTro.Tests
         [Fact]
         public void SocialProfilesAreMappedFromTheirJson()
         {
-            string facebookId = Id(), googleId = Id();
+            string facebookId = Library.Id(), googleId = Library.Id();
             library.Api.Profile.PushGraphUser("{\"id\":\"" + facebookId + "\",\"name\":\"Ada F\",\"gender\":\"male\",\"email\":\"ada@fb.test\","
                 + "\"relationship_status\":\"married\",\"work\":[{\"employer\":{\"name\":\"Mill\"}}],\"education\":[{\"type\":\"High School\"},{\"type\":\"College\"}]}");
             JsonObject facebook = library.WaitFor(r => (string)r["profile"]?["FBID"] == facebookId)["profile"].AsObject();
@@ -274,7 +269,7 @@ namespace DalneTro.Tests
         [Fact]
         public async Task ANewSessionUploadsTheMergedCachedProfilesOnceADayHasPassed()
         {
-            string id = Id();
+            string id = Library.Id();
             await Cache.PutProfile("[{\"profile\":{\"Name\":\"Local\",\"Email\":\"local@test\",\"Merge\":\"" + id + "\"}}]", "localProfile");
             await Cache.PutProfile("[{\"profile\":{\"Name\":\"Google\",\"Email\":\"google@test\",\"GPID\":\"g-1\"}}]", "google");
             await Cache.PutProfile("[{\"profile\":{\"Name\":\"Facebook\",\"FBID\":\"f-1\"}}]", "facebook");

@@ -137,6 +137,14 @@ namespace DalneTro.Tests
             Api.RaiseAppResumed();
         }
 
+        /// <summary>
+        /// A unique value that stays a string through the library's AutoConvert.
+        /// </summary>
+        public static string Id()
+        {
+            return "x" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
         public static bool Is(JsonObject record, string eventName)
         {
             return (string)record["evtName"] == eventName;

@@ -27,11 +27,6 @@ namespace DalneTro.Tests
             this.library = library;
         }
 
-        private static string Id()
-        {
-            return JobTests.Id();
-        }
-
         [Fact]
         public void RefusalsThrowOrQueueNothing()
         {
@@ -49,7 +44,7 @@ namespace DalneTro.Tests
                 instance.SetValue(null, current);
             }
 
-            string marker = Id();
+            string marker = Library.Id();
             library.Settle();
             int registrations = library.Records.Count(r => (string)r["type"] == "data");
             library.Api.Event.Push("Stayed", new Dictionary<string, object> { { "marker", marker } });
@@ -64,7 +59,7 @@ namespace DalneTro.Tests
         [Fact]
         public void EventPropertiesAreCleanedConvertedAndCappedWithErrors()
         {
-            string name = "Cleaned " + Id(), longName = "A rather long event name " + Id();
+            string name = "Cleaned " + Library.Id(), longName = "A rather long event name " + Library.Id();
             library.Api.Event.Push(name, new Dictionary<string, object>
             {
                 { "'Key:\\", "\"quoted\\" },
@@ -93,7 +88,7 @@ namespace DalneTro.Tests
         [Fact]
         public void ChargedAmountKeepsNumbersParsesStringsAndDropsOtherTypes()
         {
-            var amounts = new Dictionary<string, object> { { Id(), 5 }, { Id(), 1.25f }, { Id(), "7.5" }, { Id(), "seven" }, { Id(), 3m } };
+            var amounts = new Dictionary<string, object> { { Library.Id(), 5 }, { Library.Id(), 1.25f }, { Library.Id(), "7.5" }, { Library.Id(), "seven" }, { Library.Id(), 3m } };
             foreach (KeyValuePair<string, object> amount in amounts)
             {
                 library.Api.Event.PushChargedEvent(new Dictionary<string, object> { { "Amount", amount.Value }, { "Order", amount.Key } });
@@ -112,7 +107,7 @@ namespace DalneTro.Tests
         [Fact]
         public void ProfileFieldsFollowTheirRules()
         {
-            string first = Id(), second = Id(), third = Id(), dropped = Id();
+            string first = Library.Id(), second = Library.Id(), third = Library.Id(), dropped = Library.Id();
             library.Api.Profile.Push(new Dictionary<string, object>
             {
                 { "Marker", first },
@@ -159,7 +154,7 @@ namespace DalneTro.Tests
         [Fact]
         public void LaunchLinksGiveUtmPagesAndPushClicksOnlyWithAnId()
         {
-            string pushId = Id(), withoutId = Id(), encodedId = Id(), dictionaryId = Id();
+            string pushId = Library.Id(), withoutId = Library.Id(), encodedId = Library.Id(), dictionaryId = Library.Id();
             EvvaDorApi.Init(Library.Account, Library.Token, "app://open?velvonix_id=" + pushId + "&velvonix_campaign=spring&w$_note=hi&other=1");
             EvvaDorApi.Init(Library.Account, Library.Token, "?velvonix_source=" + withoutId + "&velvonix_extra=" + withoutId);
             EvvaDorApi.Init(Library.Account, Library.Token, WebUtility.UrlEncode("?velvonix_id=" + encodedId + "&utm_medium=mail"));

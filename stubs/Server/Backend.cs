@@ -115,25 +115,31 @@ namespace Server
             var reply = new JsonObject();
             lock (devices)
             {
+                Device syncing = null;
                 foreach (JsonObject record in records)
                 {
-                    string deviceId = (string)record["g"] ?? string.Empty;
-                    if (!devices.TryGetValue(account + "/" + deviceId, out Device device))
+                    string key = account + "/" + ((string)record["g"] ?? string.Empty);
+                    if (!devices.TryGetValue(key, out Device device))
                     {
                         device = new Device();
-                        devices[account + "/" + deviceId] = device;
+                        devices[key] = device;
                     }
                     Keep(device, record);
 
                     if (record["dsync"]?.GetValueKind() == System.Text.Json.JsonValueKind.True)
                     {
-                        reply["evpr"] = Sync(device);
+                        syncing = device;
                     }
                     if (!device.InAppSent && inAppNotifications.Count > 0)
                     {
                         device.InAppSent = true;
                         reply["inapp_win_notifs"] = inAppNotifications.DeepClone();
                     }
+                }
+                // Built once, after the whole batch is kept, so the reply holds all of it.
+                if (syncing != null)
+                {
+                    reply["evpr"] = Sync(syncing);
                 }
                 Received?.Invoke(account, records);
             }

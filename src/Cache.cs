@@ -348,8 +348,9 @@ namespace DalneTro
             try
             {
                 // Shares QueueManager.semaphore with PutToFailedQueue's error path, so a read and
-                // a clear do not interleave with another drain.
-                await QueueManager.semaphore.WaitAsync(5000);
+                // a clear do not interleave with another drain. It waits for the slot, so the
+                // release below always matches it.
+                await QueueManager.semaphore.WaitAsync();
                 StorageFile bufferFile = await ApplicationData.Current.LocalFolder.GetFileAsync("wzrkhttpcalls.json");
                 if (bufferFile != null)
                 {

@@ -187,9 +187,9 @@ namespace DalneTro
 
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                //nothing
+                Log("Error resuming", e);
             }
         }
 
@@ -236,9 +236,9 @@ namespace DalneTro
                         toLaunchDeeplink = toLaunchDeeplink.Remove(0, 1);
                     }
 
-                    // A link with no "?" gives IndexOf -1, and Substring then throws. The catch
-                    // swallows that, and finally still clears the link.
-                    string launchPage = toLaunchDeeplink.Substring(0, toLaunchDeeplink.IndexOf("?"));
+                    // A link with no "?" is all page.
+                    int queryStart = toLaunchDeeplink.IndexOf("?");
+                    string launchPage = queryStart < 0 ? toLaunchDeeplink : toLaunchDeeplink.Substring(0, queryStart);
 
                     if (!string.IsNullOrEmpty(launchPage))
                     {
@@ -254,19 +254,31 @@ namespace DalneTro
                         {
                             launchPage = launchPage.Substring(0, launchPage.IndexOf(".xaml"));
                             launchPage = launchPage.Replace("/", ".");
-                            // Navigation is deferred until the frame has loaded. The handler is
-                            // never removed, so it runs on every Loaded event of that frame.
-                            frame.Loaded += (sender, args) =>
+                            // Navigation is deferred until the frame has loaded, and the handler
+                            // removes itself so it runs once. A frame that has loaded already
+                            // navigates now.
+                            RoutedEventHandler onLoaded = null;
+                            onLoaded = (sender, args) =>
                             {
+                            frame.Loaded -= onLoaded;
                             PushNotificationManager.NavigateToDeepLink(launchPage, toPassParams);
                             };
+                            if (frame.IsLoaded)
+                            {
+                                onLoaded(frame, null);
+                            }
+                            else
+                            {
+                                frame.Loaded += onLoaded;
+                            }
                         }
                         
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log("Error in Navigated", e);
             }
             finally
             {

@@ -29,7 +29,7 @@ namespace DalneTro
         private static ProfileModel profileData = new ProfileModel();
         /// <summary>
         /// This holds the outgoing profile under "Profile" only while its cache write is pending.
-        /// Dictionary.Add throws if the key is already present, and the catch then drops that push.
+        /// It is set, not added, so a second push while one is pending still goes out.
         /// </summary>
         private static Dictionary<string, JsonObject> _dictionary = new Dictionary<string, JsonObject>();
 
@@ -80,13 +80,19 @@ namespace DalneTro
 
                 if (!String.IsNullOrEmpty(googleplusUser.birthday))
                 {
-                    System.Globalization.DateTimeFormatInfo dateTimeFormat = new System.Globalization.DateTimeFormatInfo();
-                    // The pattern reads numeric dates month first, so "03/04/1990" parses as 4
-                    // March 1990.
-                    dateTimeFormat.ShortDatePattern = "MM/dd/yyyy";
-                    DateTime dob = DateTime.Parse(googleplusUser.birthday, dateTimeFormat);
-                    // The "$D_" prefix marks the value as a date in the uploaded profile.
-                    profileData.DOB = "$D_" + Helper.ChangeDateFormat(dob);
+                    // An unparsable birthday is ignored here, as for Facebook, so the rest of the
+                    // Google profile is still pushed.
+                    try
+                    {
+                        System.Globalization.DateTimeFormatInfo dateTimeFormat = new System.Globalization.DateTimeFormatInfo();
+                        // The pattern reads numeric dates month first, so "03/04/1990" parses as 4
+                        // March 1990.
+                        dateTimeFormat.ShortDatePattern = "MM/dd/yyyy";
+                        DateTime dob = DateTime.Parse(googleplusUser.birthday, dateTimeFormat);
+                        // The "$D_" prefix marks the value as a date in the uploaded profile.
+                        profileData.DOB = "$D_" + Helper.ChangeDateFormat(dob);
+                    }
+                    catch (Exception) { }
                 }
 
                 profileData.Name = googleplusUser.displayName;
@@ -125,7 +131,7 @@ namespace DalneTro
                 JsonObject jsonObject = JsonBuilder.Profile(SessionManager._accountId,
                 SessionManager._accountToken,
                 SessionManager.sessionId, profileData);
-                _dictionary.Add("Profile", jsonObject);
+                _dictionary["Profile"] = jsonObject;
                 // The profile is queued for upload before it is cached. A failing cache write does
                 // not undo the queued upload.
                 QueueManager.Add("Google Plus Profile", jsonObject);
@@ -203,13 +209,13 @@ namespace DalneTro
                 profileData.tz = TimeZoneInfo.Local.StandardName;
                 profileData.FBID = facebookUser.id;
                 profileData.ProfileType = "Facebook";
-                // This overrides the value set just above: any gender other than "male", including
-                // a missing one, becomes "F".
+                // This maps the value set just above to "M" or "F". Other genders, and a missing
+                // one, are left as they are.
                 if (facebookUser.gender == "male")
                 {
                     profileData.Gender = "M";
                 }
-                else
+                else if (facebookUser.gender == "female")
                 {
                     profileData.Gender = "F";
                 }
@@ -224,7 +230,7 @@ namespace DalneTro
                 JsonObject jsonObject = JsonBuilder.Profile(SessionManager._accountId,
                 SessionManager._accountToken,
                 SessionManager.sessionId, profileData);
-                _dictionary.Add("Profile", jsonObject);
+                _dictionary["Profile"] = jsonObject;
                 QueueManager.Add("Facebook Profile", jsonObject);
                 isProfileAdded = true;
                 Cache.PutProfileAddedCheck(isProfileAdded);
@@ -256,7 +262,7 @@ namespace DalneTro
                     if (dt.AddMinutes(1440) < DateTime.Now)
                     {
                         Dictionary<string, object> _dict = await MergeProfiles();
-                        if (_dict != null)
+                        if (_dict != null && _dict.Count > 0)
                         {
                             JsonObject jsonObject = JsonBuilder.LocalProfile(SessionManager._accountId,
                         SessionManager._accountToken,
@@ -405,9 +411,10 @@ namespace DalneTro
             {
                 if (localProfileDictionary != null && localProfileDictionary.Count > 0)
                 {
-                    // This writes into the caller's dictionary. If it already holds "tz", Add
-                    // throws and the whole push is dropped.
-                    localProfileDictionary.Add("tz", TimeZoneInfo.Local.StandardName);
+                    // A copy takes the time zone, so the caller's dictionary is left as it is and may
+                    // be pushed again.
+                    localProfileDictionary = new Dictionary<string, object>(localProfileDictionary);
+                    localProfileDictionary["tz"] = TimeZoneInfo.Local.StandardName;
                     // Validate.LocalProfile builds the outgoing JSON from the caller's keys. The
                     // constants Name, DOB, Email and the others are the keys it is meant to
                     // receive.

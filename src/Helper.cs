@@ -25,7 +25,8 @@ namespace DalneTro
 
         public static Double GetDeviceWidth()
         {
-            // Width is divided by raw DPI, not logical DPI.
+            // Bounds are in view pixels, so they are scaled to physical pixels (logical DPI over
+            // 96) before dividing by raw DPI.
             Double  width = 1.0 , dpi,inches;
 
             try
@@ -33,7 +34,7 @@ namespace DalneTro
                 Windows.Foundation.Rect windowBounds = Window.Current.Bounds;
                 width = windowBounds.Width; // in points.
                 dpi = DisplayInformation.GetForCurrentView().RawDpiX; // in pixels per inch
-                inches = width / dpi;
+                inches = width * DisplayInformation.GetForCurrentView().LogicalDpi / 96 / dpi;
 
             }catch(Exception e)
             {
@@ -53,7 +54,7 @@ namespace DalneTro
                 Windows.Foundation.Rect windowBounds = Window.Current.Bounds;
                 height = windowBounds.Height; // in points.
                 dpi = DisplayInformation.GetForCurrentView().RawDpiY; // in pixels per inch
-                inches = height / dpi;
+                inches = height * DisplayInformation.GetForCurrentView().LogicalDpi / 96 / dpi;
 
             }
             catch (Exception e)
@@ -198,7 +199,7 @@ namespace DalneTro
 
             //Float check
             float resFloat;
-            if (float.TryParse(value, out resFloat))
+            if (float.TryParse(value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out resFloat))
             {
                 // Floats at or above int.MaxValue are kept as the original string.
                 return resFloat < int.MaxValue ? (Object)resFloat : value;
@@ -351,7 +352,8 @@ namespace DalneTro
                 if (isNetwork)
                 {
                     ConnectionProfile profile = NetworkInformation.GetInternetConnectionProfile();
-                    NetworkConnectivityLevel level = profile.GetNetworkConnectivityLevel();
+                    // No internet profile means no internet access.
+                    NetworkConnectivityLevel level = profile == null ? NetworkConnectivityLevel.None : profile.GetNetworkConnectivityLevel();
                     // Only full internet access counts as available.
                     isNetwork = level == NetworkConnectivityLevel.LocalAccess
                           || level == NetworkConnectivityLevel.None

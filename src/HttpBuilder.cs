@@ -38,9 +38,8 @@ namespace DalneTro
                 HttpResponseMessage httpResponseMessage = await _httpClient.PostAsync(new Uri(url), _httpContent);
                 // Cleared once a response arrives; on an exception the content stays set.
                 ClearHttpContent();
-                // Blocks on the response read with .Result, so a failure there comes wrapped in
-                // AggregateException and goes to the general catch.
-                return ResponseBuilder.GetResponse(httpResponseMessage, cancellationToken).Result;
+                // The response read is awaited, not blocked on, so it needs no free thread.
+                return await ResponseBuilder.GetResponse(httpResponseMessage, cancellationToken);
             }
             catch (TaskCanceledException ex)
             {

@@ -47,7 +47,7 @@ namespace DalneTro
             jsonObject.Add("s", sessionId);
 
             JsonObject appObject = new JsonObject();
-            appObject.Add("Version", Package.Current.Id.Version.Major.ToString());
+            appObject.Add("Version", Helper.GetPackageVersion());
             appObject.Add("OS Version", DeviceInfo.OSVersion);
             appObject.Add("SDK Version", EvvaDorApi.SDK_VERSION);
             appObject.Add("Make", DeviceInfo.Manufacturer);
@@ -198,7 +198,8 @@ namespace DalneTro
             jsonObject.Add("ep", Helper.GetEpoch());
             jsonObject.Add("pg", SessionManager.PageCounter);
             jsonObject.Add("s", sessionId);
-            jsonObject.Add("profile", profileDictionary);
+            // A copy, so a later social push does not change this record before it is sent.
+            jsonObject.Add("profile", new Dictionary<string, object>(profileDictionary));
             return jsonObject;
         }
 

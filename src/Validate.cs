@@ -105,9 +105,8 @@ namespace DalneTro
                 
                 else if (kvPair.Key == "Employed")
                 {
-                    // Because of the || this accepts any string at all, and any other type whose
-                    // ToString gives "Y" or "N".
-                    if (kvPair.Value != null && (typeof(string) == kvPair.Value.GetType() || kvPair.Value.ToString() == "Y" || kvPair.Value.ToString() == "N"))
+                    // Any value whose ToString gives "Y" or "N" is accepted.
+                    if (kvPair.Value != null && (kvPair.Value.ToString() == "Y" || kvPair.Value.ToString() == "N"))
                     {
                             finalDictionary.Add(kvPair.Key, kvPair.Value);                 
                     }
@@ -425,10 +424,12 @@ namespace DalneTro
                             if (!string.IsNullOrEmpty(kvPair.Value.ToString()))
                             {
                                 float floatValue = 0F;
-                                // The TryParse result is ignored, so an unparsable non-empty
-                                // Amount string is stored as 0. Parsing uses the current culture.
-                                float.TryParse(kvPair.Value.ToString(), out floatValue);
-                                finalDictionary.Add(kvPair.Key, floatValue);
+                                // Parsed with a dot for decimals whatever the culture; an
+                                // unparsable Amount string is dropped, as other types are.
+                                if (float.TryParse(kvPair.Value.ToString(), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out floatValue))
+                                {
+                                    finalDictionary.Add(kvPair.Key, floatValue);
+                                }
                                 continue;
                             }
                             else

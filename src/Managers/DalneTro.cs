@@ -198,7 +198,7 @@ using Windows.Storage;
 
         internal static async void AddToFailedQueue(string val)
         {
-            await QueueManager.semaphore.WaitAsync(5000);
+            await QueueManager.semaphore.WaitAsync();
             try
             {
                 await Cache.PutToFailedQueue(val);

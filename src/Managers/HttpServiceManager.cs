@@ -49,8 +49,8 @@ namespace DalneTro.Managers
                 string payLoad = null;
                 try
                 {
-                    // wait for semaphore for 5 seconds
-                    await semaphore.WaitAsync(5000);
+                    // wait for semaphore
+                    await semaphore.WaitAsync();
 
                     // The check is for the interface but the cast is to the concrete Dictionary,
                     // so another IDictionary type throws here and is only logged. Only the first
@@ -74,8 +74,8 @@ namespace DalneTro.Managers
                 }
                 finally
                 {
-                    // Release runs even if WaitAsync timed out without taking the slot, so the
-                    // count can exceed its maximum; that SemaphoreFullException is swallowed here.
+                    // WaitAsync has no time limit, so the slot released here is always the one
+                    // this call took.
                     try
                     {
                         semaphore.Release();

@@ -23,10 +23,10 @@ namespace DalneTro.Managers
                 {
                     if (part.Contains("="))
                     {
-                        // Only items[0] and items[1] are kept, so "a=b=c" yields key "a" and value
-                        // "b"; a repeated key makes Add throw, which the string overloads catch
-                        // and turn into null.
-                        var items = part.Split('=');
+                        // Split at the first '=' only, so "a=b=c" yields key "a" and value "b=c";
+                        // a repeated key makes Add throw, which the string overloads catch and
+                        // turn into null.
+                        var items = part.Split(new[] { '=' }, 2);
                         queryParam.Add(items[0], items[1]);
                     }
                 }

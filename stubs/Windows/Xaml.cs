@@ -54,6 +54,8 @@ namespace Windows.UI.Xaml.Controls
 
         public event RoutedEventHandler Loaded;
 
+        public bool IsLoaded { get; private set; }
+
         public bool Navigate(Type sourcePageType, object parameter)
         {
             SourcePageType = sourcePageType;
@@ -62,6 +64,7 @@ namespace Windows.UI.Xaml.Controls
 
         internal void RaiseLoaded()
         {
+            IsLoaded = true;
             Loaded?.Invoke(this, new RoutedEventArgs());
         }
     }

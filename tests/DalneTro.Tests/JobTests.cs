@@ -17,6 +17,10 @@ namespace DalneTro.Tests.Views
     public class ProductPage
     {
     }
+
+    public class CartPage
+    {
+    }
 }
 
 namespace DalneTro.Tests
@@ -182,6 +186,14 @@ namespace DalneTro.Tests
 
             Assert.Equal(typeof(Views.ProductPage), frame.SourcePageType);
             Assert.True(Library.Until(() => library.Records.Count(r => (int?)r["s"] == session && (string)r["type"] == "page" && r["us"] == null) == 2));
+
+            // Once the frame has loaded, a link, here one with no "?", opens at once, and the first
+            // link does not open again when the frame loads again.
+            EvvaDorApi.Init(Library.Account, Library.Token, "Views/CartPage.xaml&velvonix_id=" + Library.Id());
+            library.Api.Navigated();
+            Assert.Equal(typeof(Views.CartPage), frame.SourcePageType);
+            Window.Current.Activate();
+            Assert.Equal(typeof(Views.CartPage), frame.SourcePageType);
         }
 
         [Fact]
@@ -236,7 +248,9 @@ namespace DalneTro.Tests
         public void ProfilePushUploadsTheValidFieldsAndTheTimeZone()
         {
             string customer = Library.Id(), nickname = Library.Id();
-            library.Api.Profile.Push(new Dictionary<string, object> { { "Name", "Ada" }, { "Email", "not an email" }, { "Customer", customer } });
+            var fields = new Dictionary<string, object> { { "Name", "Ada" }, { "Email", "not an email" }, { "Customer", customer } };
+            library.Api.Profile.Push(fields);
+            library.Api.Profile.Push(fields);
             library.Api.Profile.Push("Nickname", nickname);
             Assert.Equal(nickname, library.Api.Profile.GetProperty("Nickname"));
 
@@ -245,12 +259,14 @@ namespace DalneTro.Tests
             Assert.False(profile.ContainsKey("Email"));
             Assert.NotNull(profile["tz"]);
             Assert.NotNull(library.WaitFor(r => (string)r["profile"]?["Nickname"] == nickname)["profile"]["tz"]);
+            Assert.Equal(2, library.Records.Count(r => (string)r["profile"]?["Customer"] == customer));
+            Assert.False(fields.ContainsKey("tz"));
         }
 
         [Fact]
         public void SocialProfilesAreMappedFromTheirJson()
         {
-            string facebookId = Library.Id(), googleId = Library.Id();
+            string facebookId = Library.Id(), googleId = Library.Id(), laterFacebookId = Library.Id();
             library.Api.Profile.PushGraphUser("{\"id\":\"" + facebookId + "\",\"name\":\"Ada F\",\"gender\":\"male\",\"email\":\"ada@fb.test\","
                 + "\"relationship_status\":\"married\",\"work\":[{\"employer\":{\"name\":\"Mill\"}}],\"education\":[{\"type\":\"High School\"},{\"type\":\"College\"}]}");
             JsonObject facebook = library.WaitFor(r => (string)r["profile"]?["FBID"] == facebookId)["profile"].AsObject();
@@ -262,8 +278,13 @@ namespace DalneTro.Tests
             Assert.Equal("College", (string)facebook["Education"]);
 
             Assert.True(Library.Until(() => Read(Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, "facebook.json")).Contains(facebookId)));
-            library.Api.Profile.PushGooglePlusPerson("{\"id\":\"" + googleId + "\",\"displayName\":\"Ada G\",\"emails\":[{\"value\":\"ada@gp.test\",\"type\":\"account\"}]}");
-            library.WaitFor(r => (string)r["profile"]?["GPID"] == googleId);
+            library.Api.Profile.PushGooglePlusPerson("{\"id\":\"" + googleId + "\",\"displayName\":\"Ada G\",\"birthday\":\"0000-03-04\",\"emails\":[{\"value\":\"ada@gp.test\",\"type\":\"account\"}]}");
+            library.Api.Profile.PushGraphUser("{\"id\":\"" + laterFacebookId + "\",\"name\":\"Ada N\"}");
+
+            // A birthday with a hidden year, a missing gender and a push right after another
+            // leave each record as its own push made it.
+            Assert.Equal(facebookId, (string)library.WaitFor(r => (string)r["profile"]?["GPID"] == googleId)["profile"]["FBID"]);
+            Assert.Equal("M", (string)library.WaitFor(r => (string)r["profile"]?["FBID"] == laterFacebookId)["profile"]["Gender"]);
         }
 
         [Fact]

@@ -89,9 +89,22 @@ namespace DalneTro.Tests
         public void ChargedAmountKeepsNumbersParsesStringsAndDropsOtherTypes()
         {
             var amounts = new Dictionary<string, object> { { Library.Id(), 5 }, { Library.Id(), 1.25f }, { Library.Id(), "7.5" }, { Library.Id(), "seven" }, { Library.Id(), 3m } };
-            foreach (KeyValuePair<string, object> amount in amounts)
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            var commaDecimals = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaDecimals.NumberFormat.NumberDecimalSeparator = ",";
+            commaDecimals.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = commaDecimals;
+            try
             {
-                library.Api.Event.PushChargedEvent(new Dictionary<string, object> { { "Amount", amount.Value }, { "Order", amount.Key } });
+                foreach (KeyValuePair<string, object> amount in amounts)
+                {
+                    library.Api.Event.PushChargedEvent(new Dictionary<string, object> { { "Amount", amount.Value }, { "Order", amount.Key } },
+                        amount.Value is string ? new List<Dictionary<string, object>> { new Dictionary<string, object> { { "Price", "2.5" } } } : null);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
 
             Func<string, JsonObject> charged = order => library.WaitFor(r => Library.Is(r, "Charged") && (string)r["evtData"]["Order"] == order)["evtData"].AsObject();
@@ -99,7 +112,8 @@ namespace DalneTro.Tests
             Assert.Equal(5, (int)charged(orders[0])["Amount"]);
             Assert.Equal(1.25, (double)charged(orders[1])["Amount"]);
             Assert.Equal(7.5, (double)charged(orders[2])["Amount"]);
-            Assert.Equal(0, (double)charged(orders[3])["Amount"]);
+            Assert.Equal(2.5, (double)charged(orders[2])["Items"][0]["Price"]);
+            Assert.False(charged(orders[3]).ContainsKey("Amount"));
             Assert.False(charged(orders[4]).ContainsKey("Amount"));
             Assert.Empty(charged(orders[4])["Items"].AsArray());
         }
@@ -107,7 +121,7 @@ namespace DalneTro.Tests
         [Fact]
         public void ProfileFieldsFollowTheirRules()
         {
-            string first = Library.Id(), second = Library.Id(), third = Library.Id(), dropped = Library.Id();
+            string first = Library.Id(), second = Library.Id(), third = Library.Id(), withZone = Library.Id();
             library.Api.Profile.Push(new Dictionary<string, object>
             {
                 { "Marker", first },
@@ -125,7 +139,7 @@ namespace DalneTro.Tests
             });
             library.Api.Profile.Push(new Dictionary<string, object> { { "Marker", second }, { EvvaDorProfile.Age, 119 }, { EvvaDorProfile.DOB, "2001-03-05" }, { EvvaDorProfile.Email, "nobody" } });
             library.Api.Profile.Push(new Dictionary<string, object> { { "Marker", third }, { EvvaDorProfile.Age, 120 } });
-            library.Api.Profile.Push(new Dictionary<string, object> { { "Marker", dropped }, { "tz", "UTC" } });
+            library.Api.Profile.Push(new Dictionary<string, object> { { "Marker", withZone }, { "tz", "UTC" } });
 
             JsonObject profile = library.WaitFor(r => (string)r["profile"]?["Marker"] == first)["profile"].AsObject();
             Assert.False(profile.ContainsKey(EvvaDorProfile.Name));
@@ -147,8 +161,7 @@ namespace DalneTro.Tests
             Assert.False(later.ContainsKey(EvvaDorProfile.DOB));
             Assert.False(later.ContainsKey(EvvaDorProfile.Email));
             Assert.False(library.WaitFor(r => (string)r["profile"]?["Marker"] == third)["profile"].AsObject().ContainsKey(EvvaDorProfile.Age));
-            library.Settle();
-            Assert.DoesNotContain(library.Records, r => (string)r["profile"]?["Marker"] == dropped);
+            Assert.Equal(TimeZoneInfo.Local.StandardName, (string)library.WaitFor(r => (string)r["profile"]?["Marker"] == withZone)["profile"]["tz"]);
         }
 
         [Fact]

@@ -265,7 +265,7 @@ namespace DalneTro
                             };
                             if (frame.IsLoaded)
                             {
-                                onLoaded(frame, null);
+                                PushNotificationManager.NavigateToDeepLink(launchPage, toPassParams);
                             }
                             else
                             {

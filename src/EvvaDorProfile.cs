@@ -257,9 +257,9 @@ namespace DalneTro
                 // stored a timestamp.
                 if (dt != DateTime.MinValue)
                 {
-                    // 1440 minutes is 24 hours. Every push rewrites the timestamp, so a merge runs
-                    // only once a full day has passed since the last push or merge.
-                    if (dt.AddMinutes(1440) < DateTime.Now)
+                    // TIME_INTERVAL_FOR_REGULAR_PUSH is 24 hours. Every push rewrites the timestamp,
+                    // so a merge runs only once a full day has passed since the last push or merge.
+                    if (dt.AddMinutes(EvvaDorApi.TIME_INTERVAL_FOR_REGULAR_PUSH) < DateTime.Now)
                     {
                         Dictionary<string, object> _dict = await MergeProfiles();
                         if (_dict != null && _dict.Count > 0)

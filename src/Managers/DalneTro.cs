@@ -235,7 +235,7 @@ namespace DalneTro.Managers
         internal static string session_source = null;
         internal static string session_medium = null;
 
-        private const int timerTickInterval = 30000;
+        private const int timerTickInterval = EvvaDorApi.PING_INTERVAL * 1000;
         private static DateTime timeStamp;
         internal static string _accountId;
         internal static string _accountToken;
@@ -283,9 +283,9 @@ namespace DalneTro.Managers
             // Http ping call
             JsonObject pingObject = JsonBuilder.Ping(_accountId, _accountToken, sessionId);
             // update ping counter
-            pingCounterValue+=30;
+            pingCounterValue+=EvvaDorApi.PING_INTERVAL;
             //If the ping counter is less then 2.5 mins enqueue and add to the queue
-            if (pingCounterValue<151)
+            if (pingCounterValue<=EvvaDorApi.PING_UNTIL)
             {
                 QueueManager.Add("Ping",pingObject);
             }
@@ -309,7 +309,7 @@ namespace DalneTro.Managers
 
         public static bool shouldRaiseAppLaunched(DateTime appTimeStamp)
         {
-            if (timeStamp.AddMinutes(1) <= appTimeStamp)
+            if (timeStamp.AddMinutes(EvvaDorApi.TIME_IN_BACKGROUND_BEFORE_RAISING_APP_LAUNCHED) <= appTimeStamp)
             {
                 return true;
             }
@@ -319,7 +319,7 @@ namespace DalneTro.Managers
 
         public static bool isExpired(DateTime appTimeStamp)
         {
-            if (timeStamp.AddMinutes(20) <= appTimeStamp)
+            if (timeStamp.AddMinutes(EvvaDorApi.SESSION_TIMEOUT) <= appTimeStamp)
             {
                 return true;
             }

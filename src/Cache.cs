@@ -187,9 +187,7 @@ namespace DalneTro
                 StorageFile bufferFile = await ApplicationData.Current.LocalFolder.GetFileAsync("push.json");
                 if (bufferFile != null)
                 {
-                    string strText = await FileIO.ReadTextAsync(bufferFile);
-
-                    return strText;
+                    return await FileIO.ReadTextAsync(bufferFile);
                 }
             }
             catch (Exception)
@@ -200,8 +198,7 @@ namespace DalneTro
 
         static private async Task<StorageFile> CreateFileAsync(string fileName, CreationCollisionOption replaceExisting)
         {
-            var folder = await ApplicationData.Current.LocalFolder.CreateFileAsync(fileName, replaceExisting);
-           return folder;
+            return await ApplicationData.Current.LocalFolder.CreateFileAsync(fileName, replaceExisting);
         }
 
         static private string Serialize(List<string> eventsList)
@@ -283,8 +280,7 @@ namespace DalneTro
                 {
                     string strText = await FileIO.ReadTextAsync(bufferFile);
 
-                    Dictionary<string, object> dict = (Dictionary<string, object>)SimpleJson.DeserializeObject(strText);
-                    return dict;
+                    return (Dictionary<string, object>)SimpleJson.DeserializeObject(strText);
                 }
             }
             catch(Exception)
@@ -397,8 +393,7 @@ namespace DalneTro
                 StorageFile bufferFile = await ApplicationData.Current.LocalFolder.GetFileAsync(profileType + ".json");
                 if (bufferFile != null)
                 {
-                    string strText = await FileIO.ReadTextAsync(bufferFile);
-                    return strText;
+                    return await FileIO.ReadTextAsync(bufferFile);
                 }
             }
             catch (Exception)
@@ -420,8 +415,7 @@ namespace DalneTro
                 if (bufferFile != null)
                 {
                     string strText = await FileIO.ReadTextAsync(bufferFile);
-                    DateTime timeStamp = Deserialize<DateTime>(strText);
-                    return timeStamp;
+                    return Deserialize<DateTime>(strText);
                 }
             }
             catch (Exception)
@@ -442,8 +436,7 @@ namespace DalneTro
                 if (bufferFile != null)
                 {
                     string strText = await FileIO.ReadTextAsync(bufferFile);
-                    DateTime pushTimeStamp = Deserialize<DateTime>(strText);
-                    return pushTimeStamp;
+                    return Deserialize<DateTime>(strText);
                 }
             }
             catch (Exception)

@@ -135,7 +135,7 @@ namespace DalneTro
                         // Only a string launch link that the push handler accepts is kept for
                         // Navigated to open. A dictionary argument never sets deeplinkurl.
                         checkIfValid = instance.Push.sendAppLaunchParamsWithPageCall((string)launchArgs);
-                        if(checkIfValid == true)
+                        if(checkIfValid)
                         {
                             deeplinkurl = (string)launchArgs;
                         }

@@ -118,8 +118,7 @@ namespace DalneTro
                     DateTime dtBase = new DateTime(1970, 1, 1).ToLocalTime();
                     // The stored value is seconds since 1970-01-01, added to that epoch shifted to
                     // local time; for example 86400 gives 1970-01-02 in local time.
-                    var ret = dtBase.AddSeconds(UserProfileManager.eventsDictionary[EventName][idx]);
-                    return ret;
+                    return dtBase.AddSeconds(UserProfileManager.eventsDictionary[EventName][idx]);
                 }
             }
             catch (Exception)

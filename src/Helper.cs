@@ -144,7 +144,7 @@ namespace DalneTro
                 typeof(long),
                 typeof(double)
             };
-            return corpus.Contains(valueType) ? true : false;
+            return corpus.Contains(valueType);
         }
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace DalneTro
             profileTypes.Add(typeof(bool));
             profileTypes.Add(typeof(DateTime));
 
-            return profileTypes.Contains(valueType) ? true : false;
+            return profileTypes.Contains(valueType);
         }
 
         internal static string RemoveSpecialCharactersFromKey(string key)
@@ -187,7 +187,6 @@ namespace DalneTro
         internal static Object AutoConvert(string value)
         {
             Object result = default(Object);
-            Object orgValue = value;
 
             //Integer check
             long res;
@@ -275,11 +274,10 @@ namespace DalneTro
 
         internal static string GetPackageVersion()
         {
-            string packageVersion = Package.Current.Id.Version.Major.ToString() + "."
-                                  + Package.Current.Id.Version.Minor.ToString() + "."
-                                  + Package.Current.Id.Version.Build.ToString() + "."
-                                  + Package.Current.Id.Version.Revision.ToString();
-            return packageVersion;
+            return Package.Current.Id.Version.Major.ToString() + "."
+                 + Package.Current.Id.Version.Minor.ToString() + "."
+                 + Package.Current.Id.Version.Build.ToString() + "."
+                 + Package.Current.Id.Version.Revision.ToString();
         }
 
 
@@ -316,7 +314,7 @@ namespace DalneTro
             reserved.Add("App Launched");
             reserved.Add("Stayed");
 
-            return reserved.Contains(eventName) ? false : true;
+            return !reserved.Contains(eventName);
 
         }
 
@@ -338,8 +336,7 @@ namespace DalneTro
             //Allowed 120 chars VALUE size
             Array.Resize(ref valueArray, 120);
             // Cutting at a fixed byte count can split a multi-byte UTF-8 character.
-            string truncatedValue = Encoding.UTF8.GetString(valueArray, 0, valueArray.Length) + "...";
-            return truncatedValue;
+            return Encoding.UTF8.GetString(valueArray, 0, valueArray.Length) + "...";
         }
 
         public static bool isInternetAvailable()
@@ -355,10 +352,9 @@ namespace DalneTro
                     // No internet profile means no internet access.
                     NetworkConnectivityLevel level = profile == null ? NetworkConnectivityLevel.None : profile.GetNetworkConnectivityLevel();
                     // Only full internet access counts as available.
-                    isNetwork = level == NetworkConnectivityLevel.LocalAccess
+                    isNetwork = !(level == NetworkConnectivityLevel.LocalAccess
                           || level == NetworkConnectivityLevel.None
-                          || level == NetworkConnectivityLevel.ConstrainedInternetAccess
-                            ? false : true;
+                          || level == NetworkConnectivityLevel.ConstrainedInternetAccess);
                 }
             }
             catch(Exception e)

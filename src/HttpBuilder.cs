@@ -61,8 +61,7 @@ namespace DalneTro
         private CancellationToken CreateCancellationToken()
         {
             _cancellationToken = new CancellationTokenSource();
-            var cancellationToken = _cancellationToken.Token;
-            return cancellationToken;
+            return _cancellationToken.Token;
         }
 
         /// <summary>

@@ -311,23 +311,22 @@ namespace DalneTro
             // campaign fields stay as they were.
             if (utmDictionary != null && utmDictionary.Count > 0)
             {
-                foreach (KeyValuePair<string, string> item in utmDictionary)
+                foreach (KeyValuePair<string, string> keyValuePair in utmDictionary)
                 {
-                    KeyValuePair<string, string> keyValuePair = item;
                     jsonObject.Add(keyValuePair.Key, keyValuePair.Value);
                     // Only "uc", "um" and "us" are copied into the session's campaign, medium and
                     // source. Other keys are sent but not remembered.
                     if (keyValuePair.Key.Equals("uc"))
                     {
-                        SessionManager.session_campaign = keyValuePair.Value.ToString();
+                        SessionManager.session_campaign = keyValuePair.Value;
                     }
                     else if (keyValuePair.Key.Equals("um"))
                     {
-                        SessionManager.session_medium = keyValuePair.Value.ToString();
+                        SessionManager.session_medium = keyValuePair.Value;
                     }
                     else if (keyValuePair.Key.Equals("us"))
                     {
-                        SessionManager.session_source = keyValuePair.Value.ToString();
+                        SessionManager.session_source = keyValuePair.Value;
                     }
                 }
             }

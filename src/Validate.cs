@@ -16,12 +16,11 @@ namespace DalneTro
         public static JsonObject LocalProfile(Dictionary<string, Object> localProfileDictionary)
         {
 
-            Dictionary<string, Object> localProfileDict = localProfileDictionary;
             // Only one error is kept. Each later key or value length error replaces the earlier
             // one, so the JSON reports the last error found.
             Dictionary<string, string> errorObject = new Dictionary<string, string>();
             Dictionary<String, Object> finalDictionary = new Dictionary<string, object>();
-            foreach (KeyValuePair<string, Object> kvPair in localProfileDict)
+            foreach (KeyValuePair<string, Object> kvPair in localProfileDictionary)
             {
                 if (kvPair.Key == "Name")
                 {
@@ -293,8 +292,7 @@ namespace DalneTro
             
             // The account id, token and session id are read from SessionManager at call time, so
             // this expects the session to have begun already.
-            var json = JsonBuilder.LocalProfile(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, finalDictionary, errorObject);
-            return json;
+            return JsonBuilder.LocalProfile(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, finalDictionary, errorObject);
 
         }
 
@@ -304,7 +302,6 @@ namespace DalneTro
         /// </summary>
         public static JsonObject Event(string eventName, Dictionary<string, Object> eventDictionary)
         {
-            Dictionary<string, Object> eventDict = eventDictionary;
             Dictionary<string, Object> finalDictionary = new Dictionary<string, Object>();
             Dictionary<string, string> errorObject = new Dictionary<string, string>();
             if (Helper.isEventNameAcceptable(eventName))
@@ -316,7 +313,7 @@ namespace DalneTro
                 {
                     errorObject = eventErrorObj;
                 }
-                foreach (KeyValuePair<String, Object> kvPair in eventDict)
+                foreach (KeyValuePair<String, Object> kvPair in eventDictionary)
                 {
                     if (!string.IsNullOrEmpty(kvPair.Key) && kvPair.Value != null)
                     {
@@ -336,7 +333,7 @@ namespace DalneTro
                             {
                                 if (!string.IsNullOrEmpty(value.ToString()))
                                 {
-                                    eventErrorObj = IsValueLengthValid(tempValue.ToString());
+                                    eventErrorObj = IsValueLengthValid(tempValue);
                                     if (eventErrorObj.ContainsValue("521"))
                                     {
                                         errorObject = eventErrorObj;
@@ -387,8 +384,7 @@ namespace DalneTro
                 return null;
             }
 
-            var json = JsonBuilder.Event(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, eventName, finalDictionary, errorObject);
-            return json;
+            return JsonBuilder.Event(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, eventName, finalDictionary, errorObject);
         } 
 
         /// <summary>
@@ -400,11 +396,10 @@ namespace DalneTro
         {
             
 
-            Dictionary<string, Object> chargedDict = chargedDictionary;
             Dictionary<string, Object> finalDictionary = new Dictionary<string, Object>();
 
 
-            foreach (KeyValuePair<String, Object> kvPair in chargedDict)
+            foreach (KeyValuePair<String, Object> kvPair in chargedDictionary)
             {
                 if (!string.IsNullOrEmpty(kvPair.Key) && kvPair.Value != null)
                 {
@@ -441,16 +436,14 @@ namespace DalneTro
 
                         else if (typeof(int) == kvPair.Value.GetType())
                         {
-                            int intValue = (int)kvPair.Value;
-                            finalDictionary.Add(kvPair.Key, intValue);
+                            finalDictionary.Add(kvPair.Key, kvPair.Value);
                             continue;
 
                         }
 
                         else if (typeof(Double) == kvPair.Value.GetType())
                         {
-                            Double doubleValue = (Double)kvPair.Value;
-                            finalDictionary.Add(kvPair.Key, doubleValue);
+                            finalDictionary.Add(kvPair.Key, kvPair.Value);
                             continue;
 
                         }
@@ -475,7 +468,7 @@ namespace DalneTro
                                 {
                                     if (!string.IsNullOrEmpty(value.ToString()))
                                     {
-                                        keyErrorDictionary = IsValueLengthValid(tempValue.ToString());
+                                        keyErrorDictionary = IsValueLengthValid(tempValue);
                                         if (keyErrorDictionary.ContainsValue("521"))
                                         {
                                             tempValue = Helper.TruncateValue(Encoding.UTF8.GetBytes(tempValue));
@@ -544,13 +537,12 @@ namespace DalneTro
         public static JsonObject ChargedDictionaryList(Dictionary<string, Object> chargedDict, List<Dictionary<string, Object>> chargedList)
         {
             var finalDictionary = ChargedDictionary(chargedDict);
-            var items = chargedList;
             Dictionary<string, string> errorObject = new Dictionary<string, string>();
 
             List<Dictionary<string, Object>> itemsDictionaryList = new List<Dictionary<string, object>>();
 
             // A null item list throws here, because the loop is not guarded.
-            foreach (Dictionary<string, Object> itemsDict in items)
+            foreach (Dictionary<string, Object> itemsDict in chargedList)
             {
                 Dictionary<string,Object> finalItemsDictionary = new Dictionary<string, object>();
                 foreach (KeyValuePair<String, Object> kvPair in itemsDict)
@@ -577,7 +569,7 @@ namespace DalneTro
                                 // here.
                                 if (typeof(string) == value.GetType())
                                 {
-                                    keyErrorDictionary = IsValueLengthValid(tempValue.ToString());
+                                    keyErrorDictionary = IsValueLengthValid(tempValue);
                                     if (keyErrorDictionary.ContainsValue("521"))
                                     {
                                         errorObject = keyErrorDictionary;
@@ -631,8 +623,7 @@ namespace DalneTro
                 itemsDictionaryList.Add(finalItemsDictionary);
                 
             }
-            var json = JsonBuilder.Charged(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, finalDictionary, itemsDictionaryList, errorObject);
-            return json;
+            return JsonBuilder.Charged(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId, finalDictionary, itemsDictionaryList, errorObject);
 
         }
 
@@ -687,9 +678,7 @@ namespace DalneTro
             Dictionary<string, string> errorDict = new Dictionary<string, string>();
             // Measures UTF-8 bytes, not characters, to match the byte-based truncation in
             // TruncateValue.
-            var keyBytes = Encoding.UTF8.GetBytes(value.ToString());
-            var keyLength = keyBytes.Length;
-            if (keyLength > 120)
+            if (Encoding.UTF8.GetBytes(value).Length > 120)
             {
                 errorDict.Add("c", "521");
                 errorDict.Add("d", "properties value length exceeded");

@@ -183,7 +183,6 @@ using Windows.Storage;
                 if (urls != null && urls.Count > 0)
                 {
                         // Process the queued entries.
-                    List<string> lists = new List<string>();
                     foreach (string look in urls)
                         {
                             _service.Post(look, SessionManager._accountId, _ctsToken.Token);

@@ -75,7 +75,7 @@ namespace DalneTro.Managers
             {
                 lock (dataLock)
                 {
-                    var eName = (string)null;
+                    string eName = null;
 
                     foreach (var p in eventD)
                     {

@@ -196,9 +196,9 @@ namespace DalneTro
             return null;
         }
 
-        static private async Task<StorageFile> CreateFileAsync(string fileName, CreationCollisionOption replaceExisting)
+        static private async Task<StorageFile> CreateFileAsync(string fileName, CreationCollisionOption collisionOption)
         {
-            return await ApplicationData.Current.LocalFolder.CreateFileAsync(fileName, replaceExisting);
+            return await ApplicationData.Current.LocalFolder.CreateFileAsync(fileName, collisionOption);
         }
 
         static private string Serialize(List<string> eventsList)
@@ -292,7 +292,7 @@ namespace DalneTro
         /// Appends one request batch as a new line. Each existing line must parse as a JSON array,
         /// because the cap counts array elements, not lines.
         /// </summary>
-        static public async Task PutToFailedQueue(string _String)
+        static public async Task PutToFailedQueue(string request)
         {
             IList<string> savedData = null;
             int size = 0;
@@ -317,12 +317,12 @@ namespace DalneTro
                     if (size > 50)
                         savedData.RemoveAt(0);
                     // Adding after the trim keeps the newest request even when the cap is hit.
-                    savedData.Add(_String);
+                    savedData.Add(request);
                     await FileIO.WriteLinesAsync(bufferFile, savedData);
                 }
                 else
                 {
-                    await FileIO.AppendLinesAsync(bufferFile, new string[] { _String });
+                    await FileIO.AppendLinesAsync(bufferFile, new string[] { request });
                 }
             }
             catch (Exception e)

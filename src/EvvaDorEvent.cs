@@ -97,9 +97,9 @@ namespace DalneTro
                 items = items == null ? new List<Dictionary<string, object>>() : items;
 
                 // The result is queued without a null check, unlike the custom event path.
-                JsonObject er = Validate.ChargedDictionaryList(chargeDetails, items);
+                JsonObject chargedEvent = Validate.ChargedDictionaryList(chargeDetails, items);
 
-                QueueManager.Add("Charged", er);
+                QueueManager.Add("Charged", chargedEvent);
             }
             catch (Exception)
             {

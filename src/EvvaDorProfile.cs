@@ -261,12 +261,12 @@ namespace DalneTro
                     // so a merge runs only once a full day has passed since the last push or merge.
                     if (dt.AddMinutes(EvvaDorApi.TIME_INTERVAL_FOR_REGULAR_PUSH) < DateTime.Now)
                     {
-                        Dictionary<string, object> _dict = await MergeProfiles();
-                        if (_dict != null && _dict.Count > 0)
+                        Dictionary<string, object> mergedProfile = await MergeProfiles();
+                        if (mergedProfile != null && mergedProfile.Count > 0)
                         {
                             JsonObject jsonObject = JsonBuilder.LocalProfile(SessionManager._accountId,
                         SessionManager._accountToken,
-                        SessionManager.sessionId, _dict, null);
+                        SessionManager.sessionId, mergedProfile, null);
                             QueueManager.Add("Merged Profile", jsonObject);
                             // The timestamp is reset only when something was queued, so the merge
                             // repeats at most once per day.

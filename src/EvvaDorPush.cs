@@ -71,8 +71,8 @@ namespace DalneTro
                     Dictionary<string, string> pushDict = Managers.PushNotificationManager.ExtractPushKeys(launchParams);
                     if (pushDict != null && pushDict.Count > 0)
                     {
-                        JsonObject push_notification = JsonBuilder.PushNotification(SessionManager._accountId, SessionManager._accountToken, SessionManager.sessionId, pushDict);
-                        QueueManager.Add("Push Notification Clicked", push_notification);
+                        JsonObject pushNotification = JsonBuilder.PushNotification(SessionManager._accountId, SessionManager._accountToken, SessionManager.sessionId, pushDict);
+                        QueueManager.Add("Push Notification Clicked", pushNotification);
                         return true;
                     }
 

@@ -86,17 +86,17 @@ namespace DalneTro
         
         public static double GetDeviceXDpi()
         {
-            float dipsX = DisplayInformation.GetForCurrentView().RawDpiX; // in pixels per inch
-            float dipsY = DisplayInformation.GetForCurrentView().LogicalDpi; // in pixels per inch
+            float rawDpi = DisplayInformation.GetForCurrentView().RawDpiX; // in pixels per inch
+            float logicalDpi = DisplayInformation.GetForCurrentView().LogicalDpi; // in pixels per inch
             // Ratio of raw to logical DPI; for example, raw 192 and logical 96 give 2.0.
-            return dipsX / dipsY;
+            return rawDpi / logicalDpi;
         }
 
         public static double GetDeviceYDpi()
         {
-            float dipsY = DisplayInformation.GetForCurrentView().RawDpiY; // in pixels per inch
-            float dipsX = DisplayInformation.GetForCurrentView().LogicalDpi; // in pixels per inch
-            return dipsY/dipsX;
+            float rawDpi = DisplayInformation.GetForCurrentView().RawDpiY; // in pixels per inch
+            float logicalDpi = DisplayInformation.GetForCurrentView().LogicalDpi; // in pixels per inch
+            return rawDpi/logicalDpi;
         }
 
         /// <summary>
@@ -137,14 +137,14 @@ namespace DalneTro
         /// </summary>
         public static bool IsNumeric(Type valueType)
         {
-            HashSet<Type> corpus = new HashSet<Type>()
+            HashSet<Type> numericTypes = new HashSet<Type>()
             {
                 typeof(int),
                 typeof(float),
                 typeof(long),
                 typeof(double)
             };
-            return corpus.Contains(valueType);
+            return numericTypes.Contains(valueType);
         }
 
         /// <summary>
@@ -209,10 +209,10 @@ namespace DalneTro
             {
                 // The following negative branches are reached only when the invariant-style parses
                 // above have failed.
-                var exponentString = new System.Globalization.NumberFormatInfo() { NegativeSign = "-" };
+                var numberFormat = new System.Globalization.NumberFormatInfo() { NegativeSign = "-" };
                 try
                 {
-                    resFloat = float.Parse(value, exponentString);
+                    resFloat = float.Parse(value, numberFormat);
                     return resFloat;
                 }
                 catch
@@ -223,10 +223,10 @@ namespace DalneTro
             else
                 if (value.Contains("-"))
                 {
-                    var exponentString = new System.Globalization.NumberFormatInfo() { NegativeSign = "-" };
+                    var numberFormat = new System.Globalization.NumberFormatInfo() { NegativeSign = "-" };
                     try
                     {
-                        res = long.Parse(value, exponentString);
+                        res = long.Parse(value, numberFormat);
                         return res;
                     }
                     catch
@@ -262,8 +262,8 @@ namespace DalneTro
         {
             // The token is specific to this app package, so different apps on the same device get
             // different IDs.
-            HardwareToken windows_store_device_id = HardwareIdentification.GetPackageSpecificToken(null);
-            IBuffer hwId = windows_store_device_id.Id;
+            HardwareToken hardwareToken = HardwareIdentification.GetPackageSpecificToken(null);
+            IBuffer hwId = hardwareToken.Id;
             var dataReader = DataReader.FromBuffer(hwId);
             byte[] bytes = new byte[hwId.Length];
 

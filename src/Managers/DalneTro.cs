@@ -23,7 +23,6 @@ using Windows.Storage;
         private static int MAX_POST_EVENT_SIZE = 10;
         internal static readonly SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
         private static volatile int FailedQueueSize = 0;
-        private static int _a = 0;
         private static int counter = 0;
 
         static QueueManager()
@@ -99,30 +98,30 @@ using Windows.Storage;
                 {
                     try
                     {
-                        Dictionary<string, Object> d = new Dictionary<string, Object>();
+                        Dictionary<string, Object> record = new Dictionary<string, Object>();
                         foreach (var kvp in jObject)
                         {
-                            d.Add(kvp.Key, kvp.Value);
+                            record.Add(kvp.Key, kvp.Value);
                         }
                         if(LATITUDE != null && LONGITUDE != null)
                         {
-                            d.Add("lat", LATITUDE);
-                            d.Add("lon", LONGITUDE);
+                            record.Add("lat", LATITUDE);
+                            record.Add("lon", LONGITUDE);
                         }
                         if (toSync)
                         {
-                            d.Add(DSYNC, true);
+                            record.Add(DSYNC, true);
                         }
-                        UserProfileManager.addEvent(d);
-                        UserProfileManager.addProfile(d);
+                        UserProfileManager.addEvent(record);
+                        UserProfileManager.addProfile(record);
                         bool waitLock = false;
                         try
                         {
                             System.Threading.Monitor.Enter(QueueManager.httpQueueLock, ref waitLock);
                             {
-                                if (d != null && d.Count > 0)
+                                if (record != null && record.Count > 0)
                                 {
-                                    EvvaDorSessionInformation.HttpQueue.Add(d);
+                                    EvvaDorSessionInformation.HttpQueue.Add(record);
                                     value = SimpleJson.SerializeObject(EvvaDorSessionInformation.HttpQueue);
 
                                     if (!String.IsNullOrEmpty(value))
@@ -170,22 +169,22 @@ using Windows.Storage;
         {
             try
             {
-                List<string> urls = new List<string>();
+                List<string> requests = new List<string>();
                 if (FailedQueueSize > 0)
                 {
-                    urls = await Cache.GetFromFailedQueue();
+                    requests = await Cache.GetFromFailedQueue();
                     // Lines that a failed post put back were never counted, so the count stops at zero.
-                    FailedQueueSize = Math.Max(0, FailedQueueSize - (MAX_POST_EVENT_SIZE * urls.Count));
+                    FailedQueueSize = Math.Max(0, FailedQueueSize - (MAX_POST_EVENT_SIZE * requests.Count));
                     var localSettings = ApplicationData.Current.LocalSettings;
                     localSettings.Values["VelvonixFailedRequestsSize"] = FailedQueueSize;
                 }
 
-                if (urls != null && urls.Count > 0)
+                if (requests != null && requests.Count > 0)
                 {
                         // Process the queued entries.
-                    foreach (string look in urls)
+                    foreach (string request in requests)
                         {
-                            _service.Post(look, SessionManager._accountId, _ctsToken.Token);
+                            _service.Post(request, SessionManager._accountId, _ctsToken.Token);
                         }
                 }
             }

@@ -15,7 +15,6 @@ namespace DalneTro.Managers
     internal class HttpServiceManager
     {
         private static readonly string evvaDorUrl = Environment.GetEnvironmentVariable("EVVADOR_URL") ?? "https://api.example/a1?os=Windows&z=";
-        internal static int tp = 1;
 
         private Http _http;
 

@@ -21,17 +21,17 @@ namespace DalneTro.Managers
                 {
                     profileDictionary = (Dictionary<string, object>)Cache.GetFromCache("_p");
                     eventsDictionary = (Dictionary<string, long[]>)Cache.GetFromCache("_e");
-                    int eTS = 0;
+                    int expiresAt = 0;
                     if (Cache.GetFromCache(TS) != null)
                     {
                         // Concatenating with "" lets the cached value be parsed whatever type it
                         // was stored as; a value outside int range throws and is swallowed below,
                         // leaving the dictionaries as read from the cache.
-                        eTS = int.Parse("" + Cache.GetFromCache(TS));
+                        expiresAt = int.Parse("" + Cache.GetFromCache(TS));
                     }
                     // A missing or zero timestamp always counts as expired, so the first start
                     // after install requests a sync.
-                    if (Helper.GetEpoch() > eTS)
+                    if (Helper.GetEpoch() > expiresAt)
                     {
                         QueueManager.toSync = true;
                     }
@@ -50,10 +50,10 @@ namespace DalneTro.Managers
                 //ignore
             }
         }
-        internal static void addProfile(Dictionary<string, object> _profile)
+        internal static void addProfile(Dictionary<string, object> record)
         {
             dynamic profile = null;
-            _profile.TryGetValue("profile", out profile);
+            record.TryGetValue("profile", out profile);
             if (profile != null && profileDictionary != null)
             {
                 lock (dataLock)
@@ -69,15 +69,15 @@ namespace DalneTro.Managers
             }
         }
 
-        internal static void addEvent(Dictionary<string, object> eventD)
+        internal static void addEvent(Dictionary<string, object> record)
         {
-            if (eventD != null && eventsDictionary != null)
+            if (record != null && eventsDictionary != null)
             {
                 lock (dataLock)
                 {
                     string eName = null;
 
-                    foreach (var p in eventD)
+                    foreach (var p in record)
                     {
                         if (p.Key.Equals("evtName"))
                         {
@@ -129,8 +129,8 @@ namespace DalneTro.Managers
                     {
                         return;
                     }
-                    dynamic j = SimpleJson.DeserializeObject(data);
-                    foreach (var p in j["evpr"])
+                    dynamic reply = SimpleJson.DeserializeObject(data);
+                    foreach (var p in reply["evpr"])
                     {
                         if (p.Key.Equals("expires_in"))
                         {

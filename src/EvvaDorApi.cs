@@ -146,7 +146,7 @@ namespace DalneTro
                     }   
                 }
 
-                var appLaunched = JsonBuilder.AppLaunched(Managers.SessionManager._accountId, Managers.SessionManager._accountToken, Managers.SessionManager.sessionId);
+                var appLaunched = JsonBuilder.AppLaunched(SessionManager._accountId, SessionManager._accountToken, SessionManager.sessionId);
                 // App launched is queued on every InitInternal call, including the re-init from
                 // RaiseAppResumed.
                 QueueManager.Add("app launched", appLaunched);

@@ -62,13 +62,13 @@ namespace DalneTro
                 {
                     // UTM data is queued first, so a launch carrying both kinds of keys yields a
                     // UTM record followed by a push-click record.
-                    Dictionary<string, string> utmDict = Managers.PushNotificationManager.ExtractUTMKeys(launchParams);
+                    Dictionary<string, string> utmDict = PushNotificationManager.ExtractUTMKeys(launchParams);
                     if (utmDict != null && utmDict.Count > 0)
                     {
                         JsonObject utmReferralObject = JsonBuilder.Utm(SessionManager._accountId, SessionManager._accountToken, SessionManager.sessionId, utmDict);
                         QueueManager.Add("UTM", utmReferralObject);
                     }
-                    Dictionary<string, string> pushDict = Managers.PushNotificationManager.ExtractPushKeys(launchParams);
+                    Dictionary<string, string> pushDict = PushNotificationManager.ExtractPushKeys(launchParams);
                     if (pushDict != null && pushDict.Count > 0)
                     {
                         JsonObject pushNotification = JsonBuilder.PushNotification(SessionManager._accountId, SessionManager._accountToken, SessionManager.sessionId, pushDict);
@@ -98,7 +98,7 @@ namespace DalneTro
                 {
                     // Decoded once here, before parsing the parameters.
                     launchArgs = WebUtility.UrlDecode(launchArgs);
-                    Dictionary<string, string> utmParamsDict = Managers.PushNotificationManager.UrlParams(launchArgs);
+                    Dictionary<string, string> utmParamsDict = PushNotificationManager.UrlParams(launchArgs);
                     return sendAppLaunchParamsWithPageCall(utmParamsDict);
                 }
             }

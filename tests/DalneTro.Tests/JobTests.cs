@@ -29,7 +29,7 @@ namespace DalneTro.Tests
     using JsonObject = System.Text.Json.Nodes.JsonObject;
 
     /// <summary>
-    /// One short test a job of the library, as an app runs it.
+    /// Each public call of the library, made as an app makes it, and what reaches the backend.
     /// </summary>
     [Collection("Library")]
     public class JobTests

@@ -78,22 +78,7 @@ namespace DalneTro
 
                 profileData.GPID = googleplusUser.id;
 
-                if (!String.IsNullOrEmpty(googleplusUser.birthday))
-                {
-                    // An unparsable birthday is ignored here, as for Facebook, so the rest of the
-                    // Google profile is still pushed.
-                    try
-                    {
-                        System.Globalization.DateTimeFormatInfo dateTimeFormat = new System.Globalization.DateTimeFormatInfo();
-                        // The pattern reads numeric dates month first, so "03/04/1990" parses as 4
-                        // March 1990.
-                        dateTimeFormat.ShortDatePattern = "MM/dd/yyyy";
-                        DateTime dob = DateTime.Parse(googleplusUser.birthday, dateTimeFormat);
-                        // The "$D_" prefix marks the value as a date in the uploaded profile.
-                        profileData.DOB = "$D_" + Helper.ChangeDateFormat(dob);
-                    }
-                    catch (Exception) { }
-                }
+                SetBirthday(googleplusUser.birthday);
 
                 profileData.Name = googleplusUser.displayName;
                 profileData.tz = TimeZoneInfo.Local.StandardName;
@@ -187,19 +172,7 @@ namespace DalneTro
                 if (!String.IsNullOrEmpty(facebookUser.email))
                     profileData.Email = facebookUser.email;
 
-                if (!String.IsNullOrEmpty(facebookUser.birthday))
-                {
-                    // An unparsable birthday is ignored here, so the rest of the Facebook profile
-                    // is still pushed.
-                    try
-                    {
-                        System.Globalization.DateTimeFormatInfo dateTimeFormat = new System.Globalization.DateTimeFormatInfo();
-                        dateTimeFormat.ShortDatePattern = "MM/dd/yyyy";
-                        DateTime dob = DateTime.Parse(facebookUser.birthday, dateTimeFormat);
-                        profileData.DOB = "$D_" + Helper.ChangeDateFormat(dob);
-                    }
-                    catch (Exception) { }
-                }
+                SetBirthday(facebookUser.birthday);
 
                 profileData.Name = facebookUser.name;
 
@@ -245,6 +218,28 @@ namespace DalneTro
             }
             catch (Exception e)
             {
+            }
+        }
+
+        /// <summary>
+        /// Sets the DOB of both social profiles. An unparsable birthday is ignored, so the rest of
+        /// the profile is still pushed.
+        /// </summary>
+        private static void SetBirthday(string birthday)
+        {
+            if (!String.IsNullOrEmpty(birthday))
+            {
+                try
+                {
+                    System.Globalization.DateTimeFormatInfo dateTimeFormat = new System.Globalization.DateTimeFormatInfo();
+                    // The pattern reads numeric dates month first, so "03/04/1990" parses as 4
+                    // March 1990.
+                    dateTimeFormat.ShortDatePattern = "MM/dd/yyyy";
+                    DateTime dob = DateTime.Parse(birthday, dateTimeFormat);
+                    // The "$D_" prefix marks the value as a date in the uploaded profile.
+                    profileData.DOB = "$D_" + Helper.ChangeDateFormat(dob);
+                }
+                catch (Exception) { }
             }
         }
 
